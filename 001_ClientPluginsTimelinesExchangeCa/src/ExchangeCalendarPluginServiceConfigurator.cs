@@ -1,0 +1,20 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection; 
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<Office365Authentication>();
+            services.AddSingleton<ManicTime.Office365Calendar.DataAccessApi>();
+            services.AddSingleton<Office365CalendarService>();
+
+            services.AddSingleton<Office365Credentials>();
+            services.AddSingleton<ExchangeCalendarActivityFetcher>();
+            services.AddSingleton<ExchangeCalendarDayViewLoader>();
+            services.AddTransient<Wizard.AddExchangeCalendarSourceTimelineViewModel>();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    public partial class AddGoogleCalendarTimelineView
+    {
+        public AddGoogleCalendarTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.Extensions.DependencyInjection;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Plugins.MsProject;
+
+namespace Plugins.MsProject
+{
+    public class MsProjectPluginServiceConfigurator : IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<IDocumentRetreiver, MsProjectRetriever>();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Plugins.Socket;
+
+
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+public class SocketPluginServiceConfigurator : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<IDocumentRetreiver>(new SocketDocumentRetreiver());
+        services.AddSingleton<IApplicationStatusProvider, SocketStatusProvider>();
+    }
+}

@@ -1,7 +1,6 @@
 namespace Plugins.Socket;
 
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using Links = ManicTime.Client.Tracker.EventTracking.Handlers.LocationTracking.Links;
 
 /// <summary>
 /// Implementation for IDocumentRetreiver interface for retreiving document information.

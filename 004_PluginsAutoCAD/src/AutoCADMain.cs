@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+using ManicTime;
 using ManicTime.Client.Tracker;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
@@ -21,6 +23,26 @@ public class AutoCADRetriever : DocumentRetreiverBase
     protected override bool CheckForProcess(ApplicationInfo application)
     {
         return string.Equals(application.ProcessName, "acad", StringComparison.OrdinalIgnoreCase);
+    }
+
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    {
+        try
+        {
+            var documentInfo = GetOpenedDocument();
+            if (documentInfo != null)
+                _AutoCadDocuments[application.WindowTitle] = documentInfo;
+            return documentInfo;
+        }
+        catch (COMException ex) when (unchecked((uint)ex.ErrorCode) == RpcServerCallRetryLater)
+        {
+            // AutoCAD is busy: the document last seen in this window is still open.
+            return _AutoCadDocuments.GetValueOrDefault(application.WindowTitle);
+        }
+        catch (COMException)
+        {
+            return null;
+        }
     }
 
     private DocumentInfo? GetOpenedDocument()

@@ -175,7 +175,7 @@ namespace Plugins.CustomTitle
                                 if (canCache)
                                 {
                                     if (jumpListFilePath != null
-                                        || recentFileCache.CheckJumpListFileRetryExceeded(isBeginning: true))
+                                        || recentFileCache.CheckJumpListFileRetryExceeded(incrementCounter: true))
                                     {
                                         recentFileCache.Cache(application, document);
                                     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Finkit.ManicTime.Plugins.Settings;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

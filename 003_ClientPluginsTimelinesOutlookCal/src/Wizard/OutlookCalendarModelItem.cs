@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using Finkit.ManicTime.Plugins.Settings;
-using Finkit.ManicTime.Client.Utils;
 using Finkit.ManicTime.Plugins;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard

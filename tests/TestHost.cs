@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using CalendarServer;
 using Host;
 using Xunit;
 
@@ -27,6 +30,19 @@ public sealed class TestHost : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         return path;
+    }
+
+    /// <summary>The calendar stand-in server on a free port, serving this data, with both plugins' base addresses pointed at it.</summary>
+    public CalendarStandInServer StartCalendarServer(string data)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = new CalendarStandInServer(Write("calendars.json", data), port);
+        Environment.SetEnvironmentVariable("GRAPH_BASE_URL", server.GraphBaseAddress);
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URI", server.GoogleBaseUri);
+        return server;
     }
 
     public void Dispose()

@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public IEnumerable<Activity> Enumerate(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            var query2 = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService);
+            var query2 = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService, credentials, iIpe, globalAppSettings);
             foreach (var activity in query2.RetrieveActivities(startDate, endDate).OrderByDescending(a=>a.EndTime))
                 yield return activity;
         }

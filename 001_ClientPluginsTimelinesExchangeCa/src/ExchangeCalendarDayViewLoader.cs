@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     try
                     {
-                        var query = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService);
+                        var query = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService, credentials, iIpe, globalAppSettings);
                         var array = query.RetrieveActivities(DateHandling.DateToInt(fromLocalTime), DateHandling.DateToInt(toLocalTime));
                         return new { Timeline = timeline, Result = new DayViewLoadResult(array, new Folder[0], null) };
                     }

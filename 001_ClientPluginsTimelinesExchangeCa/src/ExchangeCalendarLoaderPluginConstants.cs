@@ -1,7 +1,5 @@
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.Common;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Presenters.Dialogs;
 using Finkit.ManicTime.Client.Presenters.Dialogs.SourceTab;

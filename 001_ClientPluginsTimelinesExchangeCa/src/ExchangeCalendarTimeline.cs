@@ -7,6 +7,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class ExchangeCalendarTimeline : Timeline
     {
         /// <summary>
+        ///     Properties of the legacy Exchange server mode: the username, and the password protected by the host.
+        /// </summary>
+        public const string ExchangeUsernamePropertyName = "Office365.Username";
+
+        public const string PasswordPropertyName = "Office365.Password";
+
+        /// <summary>
         ///     Color that is used for the given timeline.
         /// </summary>
         public int Color

@@ -121,15 +121,18 @@ public sealed class PluginHost : IDisposable
     private string DayView(DateTime day)
     {
         var dayStartShift = _settings.GetSnapshot().GetDayStartShift();
+        var (from, to) = (day + dayStartShift, day.AddDays(1) + dayStartShift);
         return ForEachTimeline(_sourceTypes.DayViewLoaders, (loader, timeline) =>
         {
             var done = new TaskCompletionSource<(DayViewLoadResult Result, Exception Error)>();
-            loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, day + dayStartShift, day.AddDays(1) + dayStartShift,
+            loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
                 (results, error) => done.TrySetResult((results.GetValueOrDefault(timeline), error)));
             if (!done.Task.Wait(LoadTimeout))
                 throw new TimeoutException("the day view loader did not answer");
             var (result, error) = done.Task.Result;
-            return result?.Activities ?? throw new Exception(error?.Message ?? "the day view loader gave no result");
+            // The day view shows the activities of its day.
+            return result?.Activities.Where(a => a.EndTime > from && a.StartTime < to).ToArray()
+                   ?? throw new Exception(error?.Message ?? "the day view loader gave no result");
         });
     }
 

@@ -167,11 +167,12 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static int ToRgb(this string color) => color.ToArgb() & 0xFFFFFF;
     }
 
+    /// <summary>Dates as day numbers (days since 0001-01-01), so that the next day is the next number.</summary>
     public static class DateHandling
     {
-        public static int DateToInt(DateTime date) => date.Year * 10000 + date.Month * 100 + date.Day;
+        public static int DateToInt(DateTime date) => (int)(date.Date.Ticks / TimeSpan.TicksPerDay);
 
-        public static DateTime IntToDate(int date) => new(date / 10000, date / 100 % 100, date % 100);
+        public static DateTime IntToDate(int date) => new(date * TimeSpan.TicksPerDay);
     }
 
     public static class SharedDateTimeHelper

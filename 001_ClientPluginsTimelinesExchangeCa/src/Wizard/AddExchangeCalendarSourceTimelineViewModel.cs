@@ -334,8 +334,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ExchangeCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create("Exchange Calendar", "Exchange Calendar");
-                    timeline.SourceTypeName = "Exchange Calendar";
+                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(
+                        ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {

@@ -1,0 +1,33 @@
+using System.ComponentModel;
+using System.Windows.Media;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class Office365CalendarViewModelItem : INotifyPropertyChanged
+    {
+        private bool _isChecked;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set
+            {
+                if (_isChecked == value)
+                {
+                    return;
+                }
+
+                _isChecked = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChecked)));
+            }
+        }
+
+        public Color CalendarColor { get; set; }
+    }
+}

@@ -1,6 +1,12 @@
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Presenters.Dialogs.SourceTab;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -11,7 +17,35 @@ public class GoogleCalendarPlugin
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
     
     private const string Name = "ManicTime.Plugin.GoogleCalendar.Name";
-    
+
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(Name))
+            .WithAllowMultipleInstances(true);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(
+            TimelineTypeName,
+            () => new GoogleCalendarTimeline(timelineType, Name, Name, tl => tl.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory(SourceTypeName, () => new SingleGroupActivity());
+
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterSourceType(
+            new SourceType(SourceTypeName, () => translator.GetTranslation(Name), SourceTypeGroupType.Online)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+
+        Create(translator, timelineType);
+    }
+
     public static void Create(ITranslator translator, TimelineType timelineType)
     {
         timelineType.RegisterTimeline(new GoogleCalendarTimeline(

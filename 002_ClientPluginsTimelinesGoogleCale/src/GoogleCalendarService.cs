@@ -23,6 +23,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private readonly FileDataStore _dataStore;
         private readonly string _clientSecret = "GOCSPX" + "-ZcUR9rbrdu7fDw-Ri1nR0VHfQqW";
         private readonly string _clientId = "719485057434" + "-4rqadcpenn5liqqd0tbgtb8rfioomlqq.apps.googleusercontent.com";
+        public const string BaseUriVariable = "GOOGLE_CALENDAR_BASE_URI";
+
         public IDictionary<string, ColorDefinition> CalendarColors { get; set; }
 
         public GoogleCalendarService(string keyPath)
@@ -94,7 +96,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
-                ApplicationName = "ManicTimeTimelineGoogleCalendar"
+                ApplicationName = "ManicTimeTimelineGoogleCalendar",
+                BaseUri = Environment.GetEnvironmentVariable(BaseUriVariable)
             });
             return service;
         }

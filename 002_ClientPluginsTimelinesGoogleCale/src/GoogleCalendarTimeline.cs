@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {

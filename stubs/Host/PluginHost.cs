@@ -132,7 +132,7 @@ public sealed class PluginHost : IDisposable
             var (result, error) = done.Task.Result;
             // The day view shows the activities of its day.
             return result?.Activities.Where(a => a.EndTime > from && a.StartTime < to).ToArray()
-                   ?? throw new Exception(error?.Message ?? "the day view loader gave no result");
+                   ?? throw error ?? new Exception("the day view loader gave no result");
         });
     }
 

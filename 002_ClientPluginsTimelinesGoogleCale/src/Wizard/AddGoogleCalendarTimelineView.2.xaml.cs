@@ -3,15 +3,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Common.Logging;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
@@ -220,9 +219,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 if (userCredential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline) timelineFactory.Create(Texts.GoogleCalendarPlugin.GoogleCalendar, Texts.GoogleCalendarPlugin.GoogleCalendarSource);
+                timeline = (GoogleCalendarTimeline) timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
                 timeline.SourceAddress = "";
-                timeline.SourceTypeName = SourceTypeName.GoogleCalendar;
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.TimelineKey = clientTokenKey;
             }
             else

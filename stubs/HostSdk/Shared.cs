@@ -63,8 +63,6 @@ namespace Finkit.ManicTime.Shared.TimeProviders
     {
         public static Clock System { get; } = new();
 
-        public DateTime Now => DateTime.Now;
-
         public DateTime DateTimeToday() => DateTime.Today;
     }
 

@@ -10,24 +10,25 @@ public class CustomTitleTests
 
     private static readonly string JumpLists = Path.Combine(TestHost.AppData, @"Microsoft\Windows\Recent\AutomaticDestinations");
 
-    /// <summary>A jump list whose DestList stream (version 4) holds these paths.</summary>
-    private static void WriteJumpList(string appId, params string[] paths)
+    /// <summary>A jump list whose DestList stream, of this version, holds these paths in the published layout.</summary>
+    private static void WriteJumpList(string appId, int version, params string[] paths)
     {
         Directory.CreateDirectory(JumpLists);
         using var root = RootStorage.Create(Path.Combine(JumpLists, appId + ".automaticDestinations-ms"));
         using var stream = root.CreateStream("DestList");
         using var writer = new BinaryWriter(stream, Encoding.Unicode);
-        writer.Write(4);
+        writer.Write(version);
         writer.Write(paths.Length);
         writer.Write(new byte[24]);
         foreach (var path in paths)
         {
-            writer.Write(new byte[8 + 5 * 16 + 8]);
+            writer.Write(new byte[8 + 4 * 16 + 16 + 12]);
             writer.Write(DateTime.Now.ToFileTime());
-            writer.Write(new byte[16]);
+            writer.Write(new byte[version >= 2 ? 20 : 4]);
             writer.Write((short)path.Length);
             writer.Write(path.ToCharArray());
-            writer.Write(0);
+            if (version >= 2)
+                writer.Write(0);
         }
     }
 
@@ -74,9 +75,19 @@ public class CustomTitleTests
     }
 
     [Fact]
+    public void Window_whose_title_changes_gets_the_new_document_once_the_cache_ages()
+    {
+        using var host = new TestHost();
+        host.Write(Rules, "notepad\t^(.+?) - Notepad$\n");
+        Assert.Equal("CustomTitleRetreiver: a.txt | a.txt | text", host.Run("document notepad 22 - a.txt - Notepad"));
+        Thread.Sleep(3000);
+        Assert.Equal("CustomTitleRetreiver: b.txt | b.txt | text", host.Run("document notepad 22 - b.txt - Notepad"));
+    }
+
+    [Fact]
     public void Name_is_the_full_path_from_the_jump_lists_when_switched_on()
     {
-        WriteJumpList("5f7b5f1e01b83767", "/home/user/docs/report.txt", "/home/user/other.txt");
+        WriteJumpList("5f7b5f1e01b83767", 4, "/home/user/docs/report.txt", "/home/user/other.txt");
         using var on = new TestHost();
         on.Write("settings.json", """{ "SourceXML": true }""");
         on.Write(Rules, "notepad\t^(.+?) - Notepad$\n");
@@ -106,7 +117,7 @@ public class CustomTitleTests
             File.Delete(broken);
         }
 
-        WriteJumpList("1b4dd67f29cb1962", "/home/user/plan.txt");
+        WriteJumpList("1b4dd67f29cb1962", 1, "/home/user/plan.txt");
         Assert.Equal("CustomTitleRetreiver: plan.txt | /home/user/plan.txt | text", host.Run("document notepad 1 - plan.txt - Notepad"));
     }
 }

@@ -13,6 +13,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -101,7 +102,17 @@ public sealed class PluginHost : IDisposable
             .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0);
         foreach (var retriever in retrievers)
         {
-            var document = retriever.GetDocument(application);
+            DocumentInfo document;
+            try
+            {
+                document = retriever.GetDocument(application);
+            }
+            catch (Exception e)
+            {
+                // A retriever that fails is logged; the next one is asked.
+                ApplicationLog.WriteError(e);
+                continue;
+            }
             if (document != null)
                 return $"{retriever.GetType().Name}: {document.DocumentGroupName} | {document.DocumentName} | {document.DocumentType}";
         }
@@ -197,5 +208,6 @@ public sealed class PluginHost : IDisposable
         foreach (var plugin in _plugins.OfType<IDisposable>())
             plugin.Dispose();
         _services.Dispose();
+        _settings.Dispose();
     }
 }

@@ -2,6 +2,7 @@
 using System.IO;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 using Newtonsoft.Json.Linq;
 
 namespace Finkit.ManicTime.Shared.AppSettings
@@ -11,11 +12,23 @@ namespace Finkit.ManicTime.Shared.AppSettings
         T Get<T>(string key);
     }
 
-    public class GlobalAppSettings(string dataDir)
+    public class GlobalAppSettings : IDisposable
     {
         public const string DataDirKey = "DataDir";
 
+        private readonly string dataDir;
+        private readonly FileSystemWatcher _watcher;
         private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
+
+        public GlobalAppSettings(string dataDir)
+        {
+            this.dataDir = dataDir;
+            _watcher = new FileSystemWatcher(Directory.CreateDirectory(dataDir).FullName, "settings.json");
+            _watcher.Changed += OnSettingsFileChanged;
+            _watcher.Created += OnSettingsFileChanged;
+            _watcher.Renamed += OnSettingsFileChanged;
+            _watcher.EnableRaisingEvents = true;
+        }
 
         /// <summary>The settings as settings.json holds them now; the data folder is the one the host was started with.</summary>
         public IGlobalAppSettingsSnapshot GetSnapshot()
@@ -33,6 +46,27 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 _subscribers.Add(onChanged);
             return new Subscription(() => { lock (_subscribers) _subscribers.Remove(onChanged); });
         }
+
+        /// <summary>Calls the subscribers with the snapshot of the changed settings.json.</summary>
+        private void OnSettingsFileChanged(object sender, FileSystemEventArgs e)
+        {
+            try
+            {
+                var snapshot = GetSnapshot();
+                Action<IGlobalAppSettingsSnapshot>[] subscribers;
+                lock (_subscribers)
+                    subscribers = _subscribers.ToArray();
+                foreach (var onChanged in subscribers)
+                    onChanged(snapshot);
+            }
+            catch (Exception exception)
+            {
+                // A file still being written: its next change event brings it whole.
+                ApplicationLog.WriteError(exception);
+            }
+        }
+
+        public void Dispose() => _watcher.Dispose();
 
         private sealed class Snapshot(JObject values) : IGlobalAppSettingsSnapshot
         {

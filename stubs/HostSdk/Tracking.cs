@@ -60,16 +60,20 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public int CallOrder { get; set; }
     }
 
-    /// <summary>A document remembered for the application window that it was found in.</summary>
+    /// <summary>A document remembered for the application window that it was found in, for a short while.</summary>
     public class DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption cacheOption)
     {
+        private static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(2);
+
+        private readonly DateTime _cachedAtUtc = DateTime.UtcNow;
+
         public ApplicationInfo Application { get; } = application;
 
         public DocumentInfo Document { get; } = document;
 
         public DocumentCacheOption CacheOption { get; } = cacheOption;
 
-        public bool IsUpToDate() => CacheOption != DocumentCacheOption.Clear;
+        public bool IsUpToDate() => CacheOption != DocumentCacheOption.Clear && DateTime.UtcNow - _cachedAtUtc < MaxAge;
 
         public bool IsMatch(ApplicationInfo application) =>
             string.Equals(application.ProcessName, Application.ProcessName, StringComparison.OrdinalIgnoreCase)

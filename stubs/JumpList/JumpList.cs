@@ -29,7 +29,7 @@ namespace JumpList.Automatic
     public class AutomaticDestination
     {
         private const int HeaderSize = 32;
-        private const int EntryIdentifiersSize = 8 + 4 * 16 + 16 + 4 + 4; // checksum, volume and object ids, NetBIOS name, entry number, access count
+        private const int EntryIdentifiersSize = 8 + 4 * 16 + 16 + 4 + 4 + 4; // checksum, volume and object ids, NetBIOS name, entry number, unknown, access count
 
         public AutomaticDestination(string sourceFile)
         {
@@ -58,10 +58,10 @@ namespace JumpList.Automatic
                 reader.ReadBytes(EntryIdentifiersSize);
                 var lastModified = DateTimeOffset.FromFileTime(reader.ReadInt64());
                 reader.ReadInt32(); // pin status
-                if (version >= 3)
-                    reader.ReadBytes(12);
+                if (version >= 2)
+                    reader.ReadBytes(16); // unknown, access count, unknown
                 var path = new string(reader.ReadChars(reader.ReadInt16()));
-                if (version >= 3)
+                if (version >= 2)
                     reader.ReadInt32();
                 entries[i] = new DestListEntry(path, lastModified);
             }

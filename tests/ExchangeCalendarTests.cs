@@ -52,6 +52,24 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
+    public void Microsoft_365_calendar_whose_colour_was_never_set_gets_the_default_colour()
+    {
+        using var host = new TestHost();
+        using var server = host.StartCalendarServer($$"""
+            { "Token": "valid-token", "Graph": { "TimeZone": "UTC", "Calendars": [
+              { "id": "plain", "name": "Plain", "hexColor": "", "events": [ {{Event("p1", "Lunch", "2026-12-18T12:00:00", "2026-12-18T13:00:00")}} ] },
+              { "id": "green", "name": "Green", "hexColor": "#12AB34", "events": [ {{Event("g1", "Call", "2026-12-18T14:00:00", "2026-12-18T15:00:00")}} ] } ] } }
+            """);
+        host.Write("timelines.json", $"""[ {Timeline("Colours", "valid-token", """, "SelectedCalendars": [ "plain", "green" ]""")} ]""");
+
+        Assert.Equal("""
+            timeline Colours (ManicTime/ExchangeCalendar)
+            2026-12-18 12:00 - 2026-12-18 13:00 | Plain (#41A9F7) | Lunch
+            2026-12-18 14:00 - 2026-12-18 15:00 | Green (#12AB34) | Call
+            """, host.Run("dayview 2026-12-18"));
+    }
+
+    [Fact]
     public void Legacy_server_events_come_from_the_mailbox_and_a_wrong_password_fails()
     {
         using var host = new TestHost();

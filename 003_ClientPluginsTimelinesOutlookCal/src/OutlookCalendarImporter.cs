@@ -145,7 +145,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						var group = getNewGroup();
 						group.DisplayName = InvokeMember(calendar, "Name", BindingFlags.GetProperty).ToString();
 						group.DisplayKey = group.DisplayName;
-						group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(calendar, "DisplayType", BindingFlags.GetProperty));
+						group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(calendar, "Color", BindingFlags.GetProperty));
 						group.SourceId = group.DisplayName;
 
 						groups.Add(group);
@@ -194,7 +194,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							continue;
 						}
 						var caption = InvokeMember(item, "Subject", BindingFlags.GetProperty).ToString();
-						var urlPart = InvokeMember(item, "HTMLBody", BindingFlags.GetProperty).ToString();
+						var urlPart = InvokeMember(item, "MeetingWorkspaceURL", BindingFlags.GetProperty).ToString();
 						var output = InvokeMember(item, "Location", BindingFlags.GetProperty).ToString();
 						var sourceId = InvokeMember(item, StringLookup.GetString(28125), BindingFlags.GetProperty).ToString();
 						var bodyPart = InvokeMember(item, "Body", BindingFlags.GetProperty).ToString();

@@ -134,7 +134,6 @@ namespace Finkit.ManicTime.Common.Localization
         public static class GoogleCalendarPlugin
         {
             public const string GoogleCalendar = "GoogleCalendar";
-            public const string GoogleCalendarSource = "GoogleCalendarSource";
             public const string AddGoogleCalendarTimeline = "AddGoogleCalendarTimeline";
             public const string AtLeastOneCalendarMustBeSelected = "AtLeastOneCalendarMustBeSelected";
         }

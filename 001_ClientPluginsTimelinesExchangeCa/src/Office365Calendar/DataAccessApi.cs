@@ -31,7 +31,7 @@ namespace ManicTime.Office365Calendar
             var calendars = new List<Office365CalendarData>();
             await foreach (var calendar in GetPages<GraphCalendar>(accessToken, $"{_baseAddress}/me/calendars").ConfigureAwait(false))
             {
-                calendars.Add(new Office365CalendarData(calendar.Id, calendar.Name, calendar.HexColor, calendar.IsDefaultCalendar));
+                calendars.Add(new Office365CalendarData(calendar.Id, calendar.Name, string.IsNullOrEmpty(calendar.HexColor) ? null : calendar.HexColor, calendar.IsDefaultCalendar));
             }
 
             return calendars.ToArray();

@@ -88,6 +88,7 @@ public class CustomTitleTests
     public void Name_is_the_full_path_from_the_jump_lists_when_switched_on()
     {
         WriteJumpList("5f7b5f1e01b83767", 4, "/home/user/docs/report.txt", "/home/user/other.txt");
+        WriteJumpList("{C35CB9C0-CEDA-47DB-A7CD-406E35903C7B}", 4, "/ignored/notes.txt");
         using var on = new TestHost();
         on.Write("settings.json", """{ "SourceXML": true }""");
         on.Write(Rules, "notepad\t^(.+?) - Notepad$\n");

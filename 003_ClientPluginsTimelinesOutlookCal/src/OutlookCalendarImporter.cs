@@ -244,6 +244,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						Marshal.ReleaseComObject(item);
 						item = InvokeMember(restrictedOreds, "GetNext", BindingFlags.InvokeMethod);
 					}
+					Marshal.ReleaseComObject(restrictedOreds);
 					Marshal.ReleaseComObject(oreds);
 					Marshal.ReleaseComObject(folder);
 				}

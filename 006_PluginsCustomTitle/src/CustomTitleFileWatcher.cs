@@ -104,15 +104,17 @@ namespace Plugins.CustomTitle
 
         void OnFileSystemWatcherEvent(object sender, FileSystemEventArgs e)
         {
+            bool isWatchedFile;
             lock (lockObject)
             {
-                if (innerFileSystemWatcher != null)
-                {
-                    if (String.Compare(e.FullPath, path, StringComparison.OrdinalIgnoreCase) == 0)
-                    {
-                        OnChanged();
-                    }
-                }
+                isWatchedFile = innerFileSystemWatcher != null
+                    && String.Compare(e.FullPath, path, StringComparison.OrdinalIgnoreCase) == 0;
+            }
+
+            // raised outside the lock: a subscriber may hold its own lock while it stops this watcher
+            if (isWatchedFile)
+            {
+                OnChanged();
             }
         }
 

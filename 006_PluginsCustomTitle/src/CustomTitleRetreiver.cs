@@ -272,7 +272,7 @@ namespace Plugins.CustomTitle
                     }
                 });
 
-                return (textRules.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                return (textRules.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
                               .Where(s => !s.StartsWith("#") && s.IndexOfAny(new[] { '\t' }) > 0)
                               .Select(s =>
                               {

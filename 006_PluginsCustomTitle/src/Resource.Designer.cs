@@ -52,7 +52,7 @@ namespace Plugins.CustomTitle {
         /// </summary>
         internal static string DefaultText {
             get {
-                return Manager.GetString("version", resourceCulture);
+                return Manager.GetString("DefaultText", resourceCulture);
             }
         }
     }

@@ -412,10 +412,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (_cancellationTokenSource != null)
+            var cancellationTokenSource = _cancellationTokenSource;
+            if (cancellationTokenSource != null)
             {
-                _cancellationTokenSource.Cancel();
-                _cancellationTokenSource.Dispose();
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }

@@ -128,7 +128,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             Title = string.IsNullOrEmpty(State.EditedTimeline!.DisplayName) ? Translation.Current[Texts.GoogleCalendarPlugin.GoogleCalendar] : State.EditedTimeline.DisplayName;
 
-            await LoadCalendarList();
+            try
+            {
+                await LoadCalendarList();
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+            }
         }
 
         AuthorizeCommand.CanExecute = isNewTimeline;
@@ -139,6 +146,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         try
         {
             IsRefreshing = true;
+            error = null;
 
             refreshCancellationToken = new CancellationTokenSource();
             ShowCancelButton = true;
@@ -232,7 +240,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current[Texts.GoogleCalendarPlugin.GoogleCalendar] : Title;
             timeline.UpdateInterval = 5.Minutes();
 
-            var checkedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+            var checkedCalendars = CalendarList?.Where(c => c.IsChecked).ToArray() ?? [];
             if (!checkedCalendars.Any())
             {
                 Error = new ArgumentException(Texts.GoogleCalendarPlugin.AtLeastOneCalendarMustBeSelected);

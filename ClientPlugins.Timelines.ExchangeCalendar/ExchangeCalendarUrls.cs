@@ -2,7 +2,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public static class ExchangeCalendarUrls
     {
-        private const string ImagesPath = "pack://application:,,,/ClientPlugins.Timelines.ExchangeCalendar;component/src/Images/";
+        private const string ImagesPath = "pack://application:,,,/ClientPlugins.Timelines.ExchangeCalendar;component/Images/";
 
         public const string ExchangeTimelineIcon = ImagesPath + "ExchangeTimeline.png";
 

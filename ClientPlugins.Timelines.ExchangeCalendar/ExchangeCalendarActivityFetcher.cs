@@ -14,7 +14,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
-        private readonly Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory;
+        private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalenderService;        
         private readonly IPE iIpe;
@@ -29,10 +29,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             this.globalAppSettings = globalAppSettings;
         }
 
-        public IEnumerable<Activity> Enumerate(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            var query2 = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService, credentials, iIpe, globalAppSettings);
-            foreach (var activity in query2.RetrieveActivities(startDate, endDate).OrderByDescending(a=>a.EndTime))
+            var calendarQuery = new CalendarQuery(timeline, timelineEntityFactory, office365CalenderService, credentials, iIpe, globalAppSettings);
+            foreach (var activity in calendarQuery.RetrieveActivities(startDate, endDate).OrderByDescending(a=>a.EndTime))
                 yield return activity;
         }
     }

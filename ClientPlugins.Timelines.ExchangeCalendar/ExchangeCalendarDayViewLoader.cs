@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 var timelines = timelinesWithTimestamps.Keys.Where(t => string.Equals(t.ActivityFetcherName, "ExchangeCalendar", StringComparison.CurrentCultureIgnoreCase)).ToList();
 
-                var dictionary = timelines.Select(delegate (Finkit.ManicTime.Plugins.Timelines.Timeline timeline)
+                var dictionary = timelines.Select(delegate (Timeline timeline)
                 {
                     try
                     {

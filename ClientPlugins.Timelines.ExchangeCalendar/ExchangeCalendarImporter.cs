@@ -164,10 +164,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     + (string.IsNullOrEmpty(calendarItem.Location) ? "" : $" ({calendarItem.Location})")
                     + (calendarItem.Categories == null || calendarItem.Categories.Length == 0 ? "" : $" ({string.Join(", ", calendarItem.Categories)})");
 
-                string subject = calendarItem.Subject;
                 activity.Group = group;
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(subject);
+                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calendarItem.Subject);
+                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calendarItem.Subject);
                 if (calendarItem.IsAllDayEvent)
                 {
                     activity.StartTime = from;

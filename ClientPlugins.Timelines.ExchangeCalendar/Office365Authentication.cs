@@ -25,8 +25,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		public async Task AuthenticateAsync(CancellationToken cancellationToken)
 		{
-			AuthenticationResult result;
-
 			var pcaBuilder = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
 				.WithAuthority(
 					AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount,
@@ -36,7 +34,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			var pca = pcaBuilder.Build();
 			pca.UserTokenCache.SetAfterAccess(this.TokenCacheAfterAccess);
 
-			result = await pca.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
+			var result = await pca.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
 				.ExecuteAsync(cancellationToken);
 
 			this._globalCredentials.SetGlobalCredentials(result, this._tokenCache, TokenCacheFormat);

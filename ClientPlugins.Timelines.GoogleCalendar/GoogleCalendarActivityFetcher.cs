@@ -34,7 +34,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
         for (var i = endDate; i >= startDate; i--)
         {
             var importTimeline = (GoogleCalendarTimeline)timeline;
-            var activitiesForTimeline = _googleCalendarImporter.GetEvents(importTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), importTimeline.CalendarsToShow, i.AsStartDateTime((TimeSpan)dayStartShift), i.AsEndDateTime((TimeSpan)dayStartShift));
+            var activitiesForTimeline = _googleCalendarImporter.GetEvents(importTimeline.TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), importTimeline.CalendarsToShow, i.AsStartDateTime(dayStartShift), i.AsEndDateTime(dayStartShift));
 
             foreach (var activity in activitiesForTimeline.OrderByDescending(a => a.EndTime))
             {

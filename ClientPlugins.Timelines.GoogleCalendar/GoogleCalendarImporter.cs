@@ -61,12 +61,11 @@ public class GoogleCalendarImporter
                     })
                     .Select(calendarEvent =>
                     {
-                        var tooltipDescription = "";
                         var activity = createActivity();
                         activity.SourceId = $"{group.SourceId}:{calendarEvent.Id}";
                         activity.DisplayName = $"{calendarEvent.Summary}" +
                                                $"{(!string.IsNullOrEmpty(calendarEvent.Location) ? $"\n - {calendarEvent.Location}" : "")}";
-                        tooltipDescription = calendarEvent.Description;
+                        var tooltipDescription = calendarEvent.Description;
                         activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
                         activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipDescription);
                         activity.Group = group;

@@ -64,7 +64,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             DateTime from, DateTime to, string[] calendarIds)
         {
             if (CalendarColors == null)
-                await LoadCalendarColorsAsync(timelineKey)!;
+                await LoadCalendarColorsAsync(timelineKey);
             var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors)
                 .ConfigureAwait(false);
@@ -86,8 +86,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private Color ConvertToWinColor(int color)
         {
             var drawingColor = System.Drawing.Color.FromArgb(color);
-            var color1 = Color.FromArgb(drawingColor.A, drawingColor.R, drawingColor.G, drawingColor.B);
-            return color1;
+            return Color.FromArgb(drawingColor.A, drawingColor.R, drawingColor.G, drawingColor.B);
         }
 
         private async Task<CalendarService> GetCalendarService(string timelineKey)

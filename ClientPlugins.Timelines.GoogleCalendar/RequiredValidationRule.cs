@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             var val = value ?? string.Empty;
 
-            if (val.ToString().Length <= default(int))
+            if (val.ToString().Length <= 0)
                 result = new ValidationResult(false, "Required");
 
             return result;

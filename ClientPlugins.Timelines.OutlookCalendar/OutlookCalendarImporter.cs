@@ -163,7 +163,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					if (outlookCalendar.OutlookCalendarId == null) folder = InvokeMember(myNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
 					else folder = InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
 
-					var oreds = InvokeMember(folder, "Items", BindingFlags.InvokeMethod);
+					var items = InvokeMember(folder, "Items", BindingFlags.InvokeMethod);
 					var group = getNewGroup();
 					group.Color = outlookCalendar.Color;
 					group.DisplayName = outlookCalendar.Name;
@@ -172,12 +172,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
 					groups.SetDefaultGroup(group);
 
-					InvokeMember(oreds, "Sort", BindingFlags.InvokeMethod, new object[] { "[Start]", false });
-					InvokeMember(oreds, "IncludeRecurrences", BindingFlags.SetProperty, new object[] { true });
+					InvokeMember(items, "Sort", BindingFlags.InvokeMethod, new object[] { "[Start]", false });
+					InvokeMember(items, "IncludeRecurrences", BindingFlags.SetProperty, new object[] { true });
 
-					var restrictedOreds = InvokeMember(oreds, "Restrict", BindingFlags.InvokeMethod, sFilter);
+					var restrictedItems = InvokeMember(items, "Restrict", BindingFlags.InvokeMethod, sFilter);
 
-					object item = InvokeMember(restrictedOreds, "GetFirst", BindingFlags.InvokeMethod);
+					object item = InvokeMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
 					var captionGroups = new Dictionary<string, Group>();
 					while (item != null)
 					{
@@ -190,18 +190,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							(allDayEvent == false || DateTimeHelper.FromUnshiftedDateTime(eventStart) > DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)))
 						{
 							Marshal.ReleaseComObject(item);
-							item = InvokeMember(restrictedOreds, "GetNext", BindingFlags.InvokeMethod); //the duration filtering is not perfect
+							item = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod); //the duration filtering is not perfect
 							continue;
 						}
 						var caption = InvokeMember(item, "Subject", BindingFlags.GetProperty).ToString();
 						var urlPart = InvokeMember(item, "MeetingWorkspaceURL", BindingFlags.GetProperty).ToString();
-						var output = InvokeMember(item, "Location", BindingFlags.GetProperty).ToString();
+						var location = InvokeMember(item, "Location", BindingFlags.GetProperty).ToString();
 						var sourceId = InvokeMember(item, StringLookup.GetString(28125), BindingFlags.GetProperty).ToString();
 						var bodyPart = InvokeMember(item, "Body", BindingFlags.GetProperty).ToString();
 
 						var activity = getNewActivity();
 						activity.SourceId = sourceId;
-						activity.DisplayName = (caption + (!string.IsNullOrEmpty(output) ? " (" + output + ")" : ""));
+						activity.DisplayName = (caption + (!string.IsNullOrEmpty(location) ? " (" + location + ")" : ""));
 						var categories = InvokeMember(item, "Categories", BindingFlags.GetProperty).ToString();
 						var groupname = categories;
 						if (useCategories) activity.Group = groups.GetGroup(groupname);
@@ -210,12 +210,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							groupname = caption;
 							if (!captionGroups.ContainsKey(groupname.ToLower()))
 							{
-								var ctemp = getNewGroup();
-								ctemp.DisplayName = groupname;
-								ctemp.DisplayKey = ctemp.DisplayName;
-								ctemp.Color = RandomColorGenerator.GetRandomColor(groupname);
-								ctemp.SourceId = groupname;
-								captionGroups.Add(groupname.ToLower(), ctemp);
+								var captionGroup = getNewGroup();
+								captionGroup.DisplayName = groupname;
+								captionGroup.DisplayKey = captionGroup.DisplayName;
+								captionGroup.Color = RandomColorGenerator.GetRandomColor(groupname);
+								captionGroup.SourceId = groupname;
+								captionGroups.Add(groupname.ToLower(), captionGroup);
 							}
 							activity.Group = captionGroups[groupname.ToLower()];
 						}
@@ -242,10 +242,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						activities.Add(activity);
 
 						Marshal.ReleaseComObject(item);
-						item = InvokeMember(restrictedOreds, "GetNext", BindingFlags.InvokeMethod);
+						item = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
 					}
-					Marshal.ReleaseComObject(restrictedOreds);
-					Marshal.ReleaseComObject(oreds);
+					Marshal.ReleaseComObject(restrictedItems);
+					Marshal.ReleaseComObject(items);
 					Marshal.ReleaseComObject(folder);
 				}
 				Marshal.ReleaseComObject(myNamespace);

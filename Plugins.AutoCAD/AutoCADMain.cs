@@ -18,7 +18,7 @@ public class AutoCADPluginServiceConfigurator : IServiceConfigurator
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Clear)]
 public class AutoCADRetriever : DocumentRetreiverBase
 {
-    private const uint RpcServerCallRetryLater = 2147549450u;
+    private const uint RpcServerCallRetryLater = 0x8001010A;
 
     protected override bool CheckForProcess(ApplicationInfo application)
     {

@@ -14,14 +14,14 @@ public partial class DocumentSocketServer
     {
         lock (_serverLock)
         {
-            if (_wssv?.IsListening == true)
+            if (_webSocketServer?.IsListening == true)
                 return;
 
             try
             {
-                _wssv = new WebSocketServer(_socketPort);
-                _wssv.AddWebSocketService<DocumentExtension>("/");
-                _wssv.Start();
+                _webSocketServer = new WebSocketServer(_socketPort);
+                _webSocketServer.AddWebSocketService<DocumentExtension>("/");
+                _webSocketServer.Start();
             }
             catch (Exception ex)
             {

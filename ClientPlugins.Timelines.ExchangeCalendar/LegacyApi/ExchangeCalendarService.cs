@@ -36,13 +36,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 
         private static IEnumerable<CalendarItemType> FindCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType view)
         {
-            FindItemType findItem = new FindItemType();
-            findItem.ParentFolderIds = new DistinguishedFolderIdType[]
+            FindItemType request = new FindItemType();
+            request.ParentFolderIds = new DistinguishedFolderIdType[]
             {
                 new DistinguishedFolderIdType()
             };
 
-            FindItemType request = findItem;
             ((DistinguishedFolderIdType)request.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
             request.Traversal = ItemQueryTraversalType.Shallow;
 

@@ -226,9 +226,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     ? Translation.Current["ExampleTimelineName"]
                     : State.EditedTimeline.DisplayName;
                 ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-                var updateInterval = State.EditedTimeline.UpdateInterval;
-                var seconds = updateInterval.TotalSeconds;
-                UpdateInterval = seconds.ToString(CultureInfo.InvariantCulture);
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
                 if (editedTimeline.AccessToken != null)
                 {
                     _credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
@@ -353,7 +351,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 timeline.Color = CurrentAccountColor();
 
-                timeline.Properties.TryRemove("Office365.Username", out _);
+                timeline.Properties.TryRemove(ExchangeCalendarTimeline.ExchangeUsernamePropertyName, out _);
                 timeline.Properties.TryRemove("Office365.Domain", out _);
 
                 timeline.AccessToken = _credentials.AccessToken;

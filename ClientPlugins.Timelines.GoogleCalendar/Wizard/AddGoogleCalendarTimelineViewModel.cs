@@ -28,7 +28,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     bool calendarListVisible;
     string connectionErrorHelpTopic;
     UserCredential userCredential;
-    CancellationTokenSource refreshCancellationToken;
+    CancellationTokenSource refreshCancellationTokenSource;
 
     public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
     {
@@ -148,10 +148,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             IsRefreshing = true;
             error = null;
 
-            refreshCancellationToken = new CancellationTokenSource();
+            refreshCancellationTokenSource = new CancellationTokenSource();
             ShowCancelButton = true;
 
-            await VerifyCredentials(refreshCancellationToken.Token);
+            await VerifyCredentials(refreshCancellationTokenSource.Token);
         }
         catch(OperationCanceledException)
         {
@@ -165,7 +165,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             ShowCancelButton = false;
             IsRefreshing = false;
-            refreshCancellationToken = null;
+            refreshCancellationTokenSource = null;
         }
 
         try
@@ -271,10 +271,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
     protected override void OnCancel()
     {
-        if (refreshCancellationToken != null)
+        if (refreshCancellationTokenSource != null)
         {
-            refreshCancellationToken.Cancel();
-            refreshCancellationToken.Dispose();
+            refreshCancellationTokenSource.Cancel();
+            refreshCancellationTokenSource.Dispose();
             OnCloseRequested(MessageButtons.Cancel);
         }
     }

@@ -35,13 +35,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             get
             {
-                var b = GetPropertyValueOrDefault<bool?>("UseCategories");
-                if (b == null)
+                var useCategories = GetPropertyValueOrDefault<bool?>("UseCategories");
+                if (useCategories == null)
                 {
                     return UseCategories = true;
                 }
 
-                return b.Value;
+                return useCategories.Value;
             }
 
             set
